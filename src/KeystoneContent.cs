@@ -62,12 +62,13 @@ namespace Runes {
 
         }//Init
 
-        internal static BuffDef AddBuff(string name, Sprite icon, bool canStack, bool isDebuff) {
+        internal static BuffDef AddBuff(string name, Sprite icon, bool canStack = true, bool isDebuff = false, bool hidden = false) {
             var buff = ScriptableObject.CreateInstance<BuffDef>();
             buff.name = name;
             buff.buffColor = Color.white;
             buff.canStack = canStack;
             buff.isDebuff = isDebuff;
+            buff.isHidden = hidden;
             buff.eliteDef = null;
             buff.iconSprite = icon;
             buffDefs.Add(buff);

@@ -5,7 +5,6 @@ using BepInEx.Logging;
 using R2API.Utils;
 using RoR2;
 using RoR2.ContentManagement;
-using RoR2.Networking;
 using RoR2.Skills;
 using UnityEngine;
 using UnityEngine.Networking;
@@ -49,6 +48,17 @@ namespace Runes {
             foreach (var keystone in KeystoneContent.keystones) keystone.Unhook();
         }//OnDestroy
 
+
+        private static void AddKeystoneSlots(HG.ReadOnlyArray<ReadOnlyContentPack> contentPacks) {
+            foreach (var contentPack in contentPacks) {
+                foreach (var survivorDef in contentPack.survivorDefs) {
+                    if (!survivorDef.bodyPrefab || !ShouldHaveSlot(survivorDef)) continue;
+                    AddSlot(survivorDef.bodyPrefab);
+                }
+            }
+            slotsInjected = true;
+
+        }//AddKeystoneSlots
 
         private static bool ShouldHaveSlot(SurvivorDef survivorDef) {
             string bodyName = survivorDef.bodyPrefab.name;
