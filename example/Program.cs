@@ -28,7 +28,8 @@ ContentManager.LoadContent(GameAssets.Pack(survivors));
 
 string Text(string token) => Regex.Replace(Language.GetString(token), "<[^>]*>", "");
 foreach (var prefab in survivors) Console.WriteLine($"{prefab.name}: {(KeystoneAPI.HasKeystoneSlot(prefab.GetComponent<CharacterBody>()) ? "Keystone slot" : "no slot")}");
-var slot = survivors[0].GetComponents<GenericSkill>().Single(s => s.skillName == "Keystone");
+GenericSkill KeystoneSlot(GameObject body) => body.GetComponents<GenericSkill>().Single(s => s.skillName == "Keystone");
+var slot = KeystoneSlot(survivors[0]);
 foreach (var variant in slot.skillFamily.variants) Console.WriteLine($"  {variant.skillDef.skillName}: {Text(variant.skillDef.skillNameToken)}: {Text(variant.skillDef.skillDescriptionToken)}");
 
 var keystone = slot.skillFamily.variants.Select(v => v.skillDef).FirstOrDefault(s => s.skillName == "KEYSTONE_" + id);
@@ -45,7 +46,7 @@ CharacterBody Spawn(GameObject bodyPrefab, TeamIndex team, float x) {
 }
 
 var survivor = Spawn(survivors[0], TeamIndex.Player, 0f);
-survivor.GetComponents<GenericSkill>().Single(s => s.skillName == "Keystone").SetBaseSkill(keystone);
+KeystoneSlot(survivor.gameObject).SetBaseSkill(keystone);
 var enemies = new[] { Spawn(lemurian, TeamIndex.Monster, 8f), Spawn(lemurian, TeamIndex.Monster, 15f) };
 Console.WriteLine($"\n{survivor.gameObject.name} with {Text(keystone.skillNameToken)} ({KeystoneAPI.GetKeystone(survivor)}), {hits} hits of {damage}:");
 
