@@ -36,7 +36,7 @@ namespace Runes {
         }//CreateBuffs
 
         internal override string Description() {
-            return $"<color=#c9aa71>Hits with a proc coefficient</color> against enemies grant <color=#ffffff>1</color> stack of Conqueror, up to {maxStacks.Value} stacks. Each stack grants <color=#f68835>{Num(damagePerStack.Value)}</color> <color=#d62d20>(+{Num(damagePerStackPerLevelStep.Value)} every 4 levels)</color> bonus base damage. While fully stacked, <color=#c9aa71>heal</color> for <color=#008744>{Pct(healFraction.Value)} of damage dealt</color>.";
+            return $"{Hit} against enemies grant <color=#ffffff>1</color> stack of Conqueror, up to {maxStacks.Value} stacks. Each stack grants <color=#f68835>{Num(damagePerStack.Value)}</color> <color=#d62d20>(+{Num(damagePerStackPerLevelStep.Value)} every 4 levels)</color> bonus base damage. While fully stacked, <color=#c9aa71>heal</color> for <color=#008744>{Pct(healFraction.Value)} of damage dealt</color>.";
         }//Description
 
         internal override void OnHitServer(KeystoneHandler handler, DamageReport damageReport) {

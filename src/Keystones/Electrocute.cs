@@ -39,7 +39,7 @@ namespace Runes {
         }//CreateBuffs
 
         internal override string Description() {
-            return $"<color=#c9aa71>Hits with a proc coefficient</color> against enemies grant <color=#c9aa71>1</color> stack. Reaching <color=#ffffff>3</color> stacks within {Num(window.Value)} seconds, on any enemies, strikes the enemy you hit with lightning for <color=#f68835>{Pct(damage.Value)}</color> <color=#d62d20>(+{Pct(damagePerLevelStep.Value)} every 4 levels)</color> damage. If that hit was a kill, the lightning strikes the nearest enemy instead.";
+            return $"{Hit} against enemies grant <color=#c9aa71>1</color> stack. Reaching <color=#ffffff>{HitsToStrike}</color> stacks within {Num(window.Value)} seconds, on any enemies, strikes the enemy you hit with lightning for <color=#f68835>{Pct(damage.Value)}</color> <color=#d62d20>(+{Pct(damagePerLevelStep.Value)} every 4 levels)</color> damage. If that hit was a kill, the lightning strikes the nearest enemy instead.";
         }//Description
 
         internal override void OnHitServer(KeystoneHandler handler, DamageReport damageReport) {

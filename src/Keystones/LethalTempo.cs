@@ -31,7 +31,7 @@ namespace Runes
 
         internal override string Description()
         {
-            return "<color=#c9aa71>Hits with a proc coefficient</color> against enemies grant <color=#ffffff>1</color> stack of Lethal Tempo, up to " + maxStacks.Value + " stacks. Gain <color=#f68835>" + Pct(attackSpeedPerStack.Value) + "</color> bonus attack speed per stack, up to <color=#f68835>" + Pct(attackSpeedPerStack.Value * maxStacks.Value) + "</color> at maximum stacks.";
+            return Hit + " against enemies grant <color=#ffffff>1</color> stack of Lethal Tempo, up to " + maxStacks.Value + " stacks. Gain <color=#f68835>" + Pct(attackSpeedPerStack.Value) + "</color> bonus attack speed per stack, up to <color=#f68835>" + Pct(attackSpeedPerStack.Value * maxStacks.Value) + "</color> at maximum stacks.";
         }
 
         internal override void OnHitServer(KeystoneHandler handler, DamageReport damageReport)
