@@ -149,7 +149,7 @@ namespace Runes {
     /// The whole mod is a content pack: one SkillFamily holding every keystone.
     /// </summary>
     internal class KeystoneContentPack : IContentPackProvider {
-        public string identifier => "com.Daltalix.Runes";
+        public string identifier => KeystonePlugin.GUID;
 
         internal void Initialize() {
             ContentManager.collectContentPackProviders += add => add(this);
