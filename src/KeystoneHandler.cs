@@ -63,8 +63,7 @@ namespace Runes {
         private void FixedUpdate() {
             if (!NetworkServer.active || !body) return;
 
-            var keystone = Current;
-            keystone?.FixedUpdateServer(this);
+            Current?.FixedUpdateServer(this);
         }//FixedUpdate
 
 

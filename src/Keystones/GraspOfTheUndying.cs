@@ -100,8 +100,8 @@ namespace Runes
         {
             int stacks = body.GetBuffCount(healthBuff);
             if (stacks <= 0) return;
-            float widowsPenalty = body.cursePenalty > 0f ? body.cursePenalty : 1f;
-            body.maxHealth += stacks * healthPerStack.Value / widowsPenalty;
+            float cursePenalty = body.cursePenalty > 0f ? body.cursePenalty : 1f;
+            body.maxHealth += stacks * healthPerStack.Value / cursePenalty;
         }
 
         private static GraspTracker GetTracker(CharacterBody body)
