@@ -1,11 +1,9 @@
 using System;
-using System.Linq;
 using BepInEx;
 using BepInEx.Logging;
 using R2API.Utils;
 using RoR2;
 using RoR2.ContentManagement;
-using RoR2.Skills;
 using UnityEngine;
 using UnityEngine.Networking;
 

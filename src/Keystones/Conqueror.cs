@@ -1,7 +1,5 @@
 using BepInEx.Configuration;
-using R2API;
 using RoR2;
-using UnityEngine;
 
 namespace Runes {
 

@@ -1,6 +1,4 @@
-using System.Collections.Generic;
 using BepInEx.Configuration;
-using R2API;
 using RoR2;
 using RoR2.Orbs;
 using UnityEngine;

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using BepInEx.Configuration;
-using R2API;
 using RoR2;
 using UnityEngine;
 
